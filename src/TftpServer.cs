@@ -640,7 +640,7 @@ namespace Melvetia.Networking.Tftp
         /// <returns>The number of bytes available on the drive.</returns>
         private long GetFreeSpace(string filename)
         {
-            DriveInfo driveInfo = new DriveInfo(filename);
+            DriveInfo driveInfo = new DriveInfo(Path.GetDirectoryName(filename));
 
             return driveInfo.AvailableFreeSpace;
         }

@@ -68,6 +68,45 @@ namespace Melvetia.Networking.Tftp.Tests
             }
         }
 
+        [Fact]
+        public void UploadStoresTheFileAndKeepsAnExistingName()
+        {
+            using (var test = new TestServer())
+            {
+                var first = new byte[1300];
+                new Random(1).NextBytes(first);
+                Assert.Equal(0, Assert.IsType<AckPacket>(test.Upload(new WriteRequestPacket("up.bin", TransferMode.Octet), first, 512)).BlockNumber);
+                var completed = test.WaitForEvent<TransferCompletedEventArgs>();
+                Assert.Equal(TransferDirection.Incoming, completed.Direction);
+                Assert.Equal(first, File.ReadAllBytes(Path.Combine(test.Root.FullName, "up.bin")));
+
+                var second = new byte[1024];
+                new Random(2).NextBytes(second);
+                test.Upload(new WriteRequestPacket("up.bin", TransferMode.Octet), second, 512);
+                test.WaitForEvent<TransferCompletedEventArgs>(2);
+                Assert.Equal(first, File.ReadAllBytes(Path.Combine(test.Root.FullName, "up.bin")));
+                Assert.Equal(second, File.ReadAllBytes(Path.Combine(test.Root.FullName, "up-Copy(1).bin")));
+            }
+        }
+
+        [Fact]
+        public void WriteRequestWithOptionsIsAnsweredByOAckAndCompletes()
+        {
+            using (var test = new TestServer())
+            {
+                var data = new byte[1300];
+                new Random(3).NextBytes(data);
+                var request = new WriteRequestPacket("up.bin", TransferMode.Octet);
+                request.AddOption("blksize", "1024");
+                request.AddOption("tsize", "1300");
+                var oack = Assert.IsType<OAckPacket>(test.Upload(request, data, 1024));
+                Assert.Equal("1024", oack.Options["blksize"]);
+                Assert.Equal("1300", oack.Options["tsize"]);
+                test.WaitForEvent<TransferCompletedEventArgs>();
+                Assert.Equal(data, File.ReadAllBytes(Path.Combine(test.Root.FullName, "up.bin")));
+            }
+        }
+
         [Theory]
         [InlineData(true, "file.bin", false, null, ErrorCode.AccessViolation, DenyReason.ReadAccessDenied)]
         [InlineData(true, "missing.bin", true, null, ErrorCode.FileNotFound, DenyReason.FileNotFound)]
@@ -147,6 +186,25 @@ namespace Melvetia.Networking.Tftp.Tests
                 Assert.Equal(2, second.BlockNumber);
                 test.Send(new AckPacket(1), transfer);
                 Assert.Equal(second.Data, test.Receive<DataPacket>().Data);
+            }
+        }
+
+        [Fact]
+        public void DuplicateWriteRequestAndDataGetTheLastAckAgain()
+        {
+            using (var test = new TestServer())
+            {
+                var request = new WriteRequestPacket("up.bin", TransferMode.Octet);
+                test.Send(request);
+                IPEndPoint transfer;
+                Assert.Equal(0, test.Receive<AckPacket>(out transfer).BlockNumber);
+                test.Send(request);
+                Assert.Equal(0, test.Receive<AckPacket>().BlockNumber);
+                var block = new DataPacket(1, new byte[512]);
+                test.Send(block, transfer);
+                Assert.Equal(1, test.Receive<AckPacket>().BlockNumber);
+                test.Send(block, transfer);
+                Assert.Equal(1, test.Receive<AckPacket>().BlockNumber);
             }
         }
 

@@ -799,6 +799,7 @@ namespace Melvetia.Networking.Tftp
                     state.FileWriter.Write(dataPacket.Data);
                 }
 
+                state.FileLength = state.FileStream.Length;
                 this.SendAck(state);
                 // The connection is closed before copying, which closes the writer and flushes the
                 // temporary file.
@@ -1077,7 +1078,8 @@ namespace Melvetia.Networking.Tftp
             if (state.RetryCount >= this.RetryAttempts)
             {
                 this.CloseConnection(state);
-                this.OnTransferAborted(new TransferAbortedEventArgs(state.RemoteIPEndPoint, TransferDirection.Outgoing, state.Filename, "timeout"));
+                TransferDirection direction = state is ReadConnectionState ? TransferDirection.Outgoing : TransferDirection.Incoming;
+                this.OnTransferAborted(new TransferAbortedEventArgs(state.RemoteIPEndPoint, direction, state.Filename, "timeout"));
                 return;
             }
 

@@ -78,12 +78,13 @@ namespace Melvetia.Networking.Tftp.Tests
                 Assert.Equal(0, Assert.IsType<AckPacket>(test.Upload(new WriteRequestPacket("up.bin", TransferMode.Octet), first, 512)).BlockNumber);
                 var completed = test.WaitForEvent<TransferCompletedEventArgs>();
                 Assert.Equal(TransferDirection.Incoming, completed.Direction);
+                Assert.Equal(1300, completed.FileLength);
                 Assert.Equal(first, File.ReadAllBytes(Path.Combine(test.Root.FullName, "up.bin")));
 
                 var second = new byte[1024];
                 new Random(2).NextBytes(second);
                 test.Upload(new WriteRequestPacket("up.bin", TransferMode.Octet), second, 512);
-                test.WaitForEvent<TransferCompletedEventArgs>(2);
+                Assert.Equal(1024, test.WaitForEvent<TransferCompletedEventArgs>(2).FileLength);
                 Assert.Equal(first, File.ReadAllBytes(Path.Combine(test.Root.FullName, "up.bin")));
                 Assert.Equal(second, File.ReadAllBytes(Path.Combine(test.Root.FullName, "up-Copy(1).bin")));
             }
@@ -102,7 +103,7 @@ namespace Melvetia.Networking.Tftp.Tests
                 var oack = Assert.IsType<OAckPacket>(test.Upload(request, data, 1024));
                 Assert.Equal("1024", oack.Options["blksize"]);
                 Assert.Equal("1300", oack.Options["tsize"]);
-                test.WaitForEvent<TransferCompletedEventArgs>();
+                Assert.Equal(1300, test.WaitForEvent<TransferCompletedEventArgs>().FileLength);
                 Assert.Equal(data, File.ReadAllBytes(Path.Combine(test.Root.FullName, "up.bin")));
             }
         }
@@ -144,6 +145,7 @@ namespace Melvetia.Networking.Tftp.Tests
 
         [Theory]
         [InlineData(true)]
+        [InlineData(false)]
         public void SilentClientGetsTheLastPacketAgainThenTimesOut(bool read)
         {
             using (var test = new TestServer(200, 2))

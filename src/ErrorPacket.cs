@@ -59,7 +59,7 @@ namespace Melvetia.Networking.Tftp
             
             // Null-terminated strings write the null as a zero byte
             // This also means that the number of bytes in the string doesn't equal the length of the string itself
-            int errorMessageLength = packet.Length - 2;
+            int errorMessageLength = packet.Length - 3;
 
             if(errorMessageLength > 0)
                 ErrorMessage = Encoding.ASCII.GetString(packet, 2, errorMessageLength);

@@ -35,6 +35,7 @@ namespace Melvetia.Networking.Tftp.Tests
 
             var error = RoundTrip<ErrorPacket>(new ErrorPacket(ErrorCode.FileNotFound, "missing"));
             Assert.Equal(ErrorCode.FileNotFound, error.ErrorCode);
+            Assert.Equal("missing", error.ErrorMessage);
             Assert.Null(Assert.IsType<ErrorPacket>(Packet.FromArray(new byte[] { 0, 5, 0, 1 })).ErrorMessage);
 
             var oack = RoundTrip<OAckPacket>(new OAckPacket(new Dictionary<string, string> { { "blksize", "1024" }, { "tsize", "3000" } }));

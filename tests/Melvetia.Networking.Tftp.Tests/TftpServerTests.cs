@@ -221,7 +221,7 @@ namespace Melvetia.Networking.Tftp.Tests
                 Assert.Equal(1, test.Server.TransfersCount);
 
                 test.Server.CancelTransfer(test.ClientEndPoint);
-                Assert.Equal(ErrorCode.Undefined, test.Receive<ErrorPacket>().ErrorCode);
+                Assert.Equal("Transfer aborted by user.", test.Receive<ErrorPacket>().ErrorMessage);
                 var aborted = test.WaitForEvent<TransferAbortedEventArgs>();
                 Assert.Equal("cancellation by user", aborted.Reason);
                 Assert.Equal(TransferDirection.Outgoing, aborted.Direction);

@@ -49,8 +49,10 @@ namespace Melvetia.Networking.Tftp
                 // has no value.
                 for(int i = 0; i < parts.Length - 1; i += 2)
                 {
-                    // Dictionary.Add throws ArgumentException if the same option name appears
-                    // twice.
+                    // A repeated option name is reported as an invalid packet.
+                    if(Options.ContainsKey(parts[i]))
+                        throw new InvalidPacketException(string.Format("Option '{0}' was specified more than once.", parts[i]));
+
                     Options.Add(parts[i], parts[i + 1]);
                 }
             }

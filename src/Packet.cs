@@ -228,11 +228,11 @@ namespace Melvetia.Networking.Tftp
                 throw new InvalidPacketException(string.Format("An unrecognised opcode '{0}' was detected.", opcodeCode));
 
             var opcode = (Opcode)opcodeCode;
-            byte[] packetData = null;
+            byte[] packetData = new byte[0];
 
-            // A packet consisting only of an opcode leaves packetData null, which most of the type
-            // constructors then reject with ArgumentNullException instead of
-            // InvalidPacketException.
+            // A packet consisting only of an opcode leaves packetData empty, which the length checks
+            // of the type constructors then reject with InvalidPacketException (an OACK reads it as
+            // no options).
             if(packet.Length > 2)
             {
                 // For example, a 4-byte Ack packet yields a 2-byte payload holding only the block

@@ -92,8 +92,10 @@ namespace Melvetia.Networking.Tftp
             // part and any name with no value.
             for(int i = 2; i < parts.Length - 1; i += 2)
             {
-                // A repeated option name throws ArgumentException rather than
-                // InvalidPacketException.
+                // A repeated option name is reported as an invalid packet.
+                if(Options.ContainsKey(parts[i]))
+                    throw new InvalidPacketException(string.Format("Option '{0}' was specified more than once.", parts[i]));
+
                 Options.Add(parts[i], parts[i + 1]);
             }
         }

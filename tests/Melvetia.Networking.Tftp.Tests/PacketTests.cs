@@ -54,7 +54,10 @@ namespace Melvetia.Networking.Tftp.Tests
         [Theory]
         [InlineData("\0\u0009")]
         [InlineData("\0\u0004\0")]
+        [InlineData("\0\u0004")]
         [InlineData("\0\u0001file.bin\0binary\0")]
+        [InlineData("\0\u0001file.bin\0octet\0blksize\0512\0blksize\0512\0")]
+        [InlineData("\0\u0006tsize\00\0tsize\00\0")]
         public void MalformedDataThrowsInvalidPacketException(string packet)
         {
             Assert.Throws<InvalidPacketException>(() => Packet.FromArray(Encoding.ASCII.GetBytes(packet)));

@@ -245,5 +245,18 @@ namespace Melvetia.Networking.Tftp.Tests
                 new UdpClient(new IPEndPoint(IPAddress.Loopback, transfer.Port)).Dispose();
             }
         }
+
+        [Fact]
+        public void MalformedDatagramsAreLoggedAndTheServerGoesOnServing()
+        {
+            using (var test = new TestServer())
+            {
+                test.WriteFile("file.bin", 100);
+                test.Send(new byte[] { 0, 4 });
+                test.Send(Encoding.ASCII.GetBytes("\0\u0001file.bin\0octet\0blksize\0512\0blksize\0512\0"));
+                test.Send(new ReadRequestPacket("file.bin", TransferMode.Octet));
+                Assert.Equal(100, test.Receive<DataPacket>().Data.Length);
+            }
+        }
     }
 }

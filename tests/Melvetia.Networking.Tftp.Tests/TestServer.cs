@@ -129,8 +129,7 @@ namespace Melvetia.Networking.Tftp.Tests
             Packet answer = this.Receive<Packet>(out transfer);
             for (ushort block = 1; (block - 1) * blockSize <= data.Length; block++)
             {
-                int length = Math.Min(blockSize, data.Length - ((block - 1) * blockSize));
-                this.Send(new DataPacket(block, data.Skip((block - 1) * blockSize).Take(length).ToArray()), transfer);
+                this.Send(new DataPacket(block, data.Skip((block - 1) * blockSize).Take(blockSize).ToArray()), transfer);
                 Assert.Equal(block, this.Receive<AckPacket>().BlockNumber);
             }
 

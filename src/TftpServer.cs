@@ -1025,10 +1025,10 @@ namespace Melvetia.Networking.Tftp
                 blockSize = DefaultBlockSize;
             }
 
-            // Block numbers are 16-bit, so at most 65535 blocks fit in one transfer. At the
-            // default 512 this caps a file at 33,553,920 bytes. A larger negotiated block size
-            // raises the cap.
-            if (fileInfo.Length > 65535L * blockSize)
+            // Block numbers are 16-bit, so at most 65535 blocks fit in one transfer, the last of
+            // them shorter than the block size. At the default 512 this caps a file at 33,553,919
+            // bytes. A larger negotiated block size raises the cap.
+            if (fileInfo.Length >= 65535L * blockSize)
             {
                 // File is too large for specified block size, sending error.
                 Console.WriteLine("File is too large for block size, sending error.");

@@ -122,7 +122,7 @@ namespace Melvetia.Networking.Tftp.Tests
                 test.WriteFile("file.bin", 100);
                 using (var big = File.Create(Path.Combine(test.Root.FullName, "big.bin")))
                 {
-                    big.SetLength(65535L * 512 + 1);
+                    big.SetLength(65535L * 512);
                 }
 
                 test.Server.ReadAccess = !read || access;

@@ -457,10 +457,11 @@ namespace Melvetia.Networking.Tftp
             state.RemoteIPEndPoint = remoteIPEndPoint;
             state.LocalIPEndPoint = this.GetRandomLocalEndPoint();
 
-            state.UdpClient = new UdpClient(state.LocalIPEndPoint);
-
             var fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
             state.FileStream = fileStream;
+            // The client is bound only once the file is open, so a file that cannot be opened
+            // leaves no bound client behind.
+            state.UdpClient = new UdpClient(state.LocalIPEndPoint);
             // FileLength must be set before option processing, because the tsize reply reads it.
             state.FileLength = fileStream.Length;
 
@@ -1038,7 +1039,19 @@ namespace Melvetia.Networking.Tftp
             }
 
             Console.WriteLine("Creating connection state.");
-            ReadConnectionState state = this.CreateReadRequestState(filename, rrqPacket.Mode, rrqPacket.Options, remoteIPEndPoint);
+            ReadConnectionState state;
+            try
+            {
+                state = this.CreateReadRequestState(filename, rrqPacket.Mode, rrqPacket.Options, remoteIPEndPoint);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                // File is locked or unreadable, sending error.
+                Console.WriteLine("File cannot be opened, sending error.");
+                this.SendError(receiverUdpClient, ErrorCode.AccessViolation, "Cannot open the requested file.", remoteIPEndPoint);
+                this.OnTransferDenied(new TransferDeniedEventArgs(remoteIPEndPoint, TransferDirection.Outgoing, rrqPacket.Filename, DenyReason.ReadAccessDenied));
+                return;
+            }
 
             Console.WriteLine("Beginning to receive.");
             state.UdpClient.BeginReceive(this.ConnectionReceiveCallback, new UdpState(state.UdpClient, remoteIPEndPoint));

@@ -110,6 +110,7 @@ namespace Melvetia.Networking.Tftp.Tests
 
         [Theory]
         [InlineData(true, "file.bin", false, null, ErrorCode.AccessViolation, DenyReason.ReadAccessDenied)]
+        [InlineData(true, "file.bin", true, null, ErrorCode.AccessViolation, DenyReason.ReadAccessDenied)]
         [InlineData(true, "missing.bin", true, null, ErrorCode.FileNotFound, DenyReason.FileNotFound)]
         [InlineData(true, "sub/file.bin", true, null, ErrorCode.Undefined, DenyReason.InvalidFilename)]
         [InlineData(true, "big.bin", true, null, ErrorCode.Undefined, DenyReason.BlockSizeTooSmall)]
@@ -125,6 +126,8 @@ namespace Melvetia.Networking.Tftp.Tests
                     big.SetLength(65535L * 512);
                 }
 
+                // file.bin is held open without sharing, so a read let through cannot open it.
+                using var locked = new FileStream(Path.Combine(test.Root.FullName, "file.bin"), FileMode.Open, FileAccess.Read, FileShare.None);
                 test.Server.ReadAccess = !read || access;
                 test.Server.WriteAccess = read || access;
                 RequestPacket request = read ? new ReadRequestPacket(filename, TransferMode.Octet) : new WriteRequestPacket(filename, TransferMode.Octet);

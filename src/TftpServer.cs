@@ -576,6 +576,12 @@ namespace Melvetia.Networking.Tftp
                 {
                     writeState.FileWriter.Close();
                 }
+
+                // An upload that ends here without being saved leaves no temporary file behind.
+                if (writeState.TempFilename != null)
+                {
+                    File.Delete(writeState.TempFilename);
+                }
             }
 
             // The timer is removed from the map before closing, so a tick already in flight finds
@@ -803,7 +809,10 @@ namespace Melvetia.Networking.Tftp
                 state.FileLength = state.FileStream.Length;
                 this.SendAck(state);
                 // The connection is closed before copying, which closes the writer and flushes the
-                // temporary file.
+                // temporary file. The temporary file is taken from the state first, so that
+                // CloseConnection leaves it for the copy, which deletes it afterwards.
+                string tempFilename = state.TempFilename;
+                state.TempFilename = null;
                 this.CloseConnection(state);
 
                 // An existing file is never overwritten. For "report.txt" the names tried are
@@ -824,12 +833,21 @@ namespace Melvetia.Networking.Tftp
 
                 try
                 {
-                    File.Copy(state.TempFilename, filename);
+                    File.Copy(tempFilename, filename);
                 }
                 catch (UnauthorizedAccessException)
                 {
                     this.OnTransferAborted(new TransferAbortedEventArgs(state.RemoteIPEndPoint, TransferDirection.Incoming, state.Filename, "insufficient permissions to save file"));
                     return;
+                }
+                catch (IOException)
+                {
+                    this.OnTransferAborted(new TransferAbortedEventArgs(state.RemoteIPEndPoint, TransferDirection.Incoming, state.Filename, "unable to save file"));
+                    return;
+                }
+                finally
+                {
+                    File.Delete(tempFilename);
                 }
 
                 this.OnTransferCompleted(new TransferCompletedEventArgs(state.RemoteIPEndPoint, TransferDirection.Incoming, state.Filename, state.FileLength, state.ErrorCount));

@@ -18,6 +18,13 @@ namespace Melvetia.Networking.Tftp.Tests
     {
         public DirectoryInfo Root { get; private set; }
 
+        /// <summary>
+        /// The folder that TMPDIR points at while the server runs, where uploads are spooled.
+        /// </summary>
+        public DirectoryInfo Temp { get; private set; }
+
+        private readonly string oldTemp = Environment.GetEnvironmentVariable("TMPDIR");
+
         public TftpServer Server { get; private set; }
 
         public IPEndPoint ServerEndPoint { get; private set; }
@@ -31,6 +38,8 @@ namespace Melvetia.Networking.Tftp.Tests
         public TestServer(int timeoutInterval = 5000, byte retryCount = 5)
         {
             this.Root = Directory.CreateTempSubdirectory("tftp-tests-");
+            this.Temp = this.Root.CreateSubdirectory("temp");
+            Environment.SetEnvironmentVariable("TMPDIR", this.Temp.FullName);
             int port;
             using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
@@ -140,6 +149,7 @@ namespace Melvetia.Networking.Tftp.Tests
         {
             this.Server.Stop();
             this.Client.Dispose();
+            Environment.SetEnvironmentVariable("TMPDIR", this.oldTemp);
             this.Root.Delete(true);
         }
     }

@@ -87,6 +87,14 @@ namespace Melvetia.Networking.Tftp.Tests
                 Assert.Equal(1024, test.WaitForEvent<TransferCompletedEventArgs>(2).FileLength);
                 Assert.Equal(first, File.ReadAllBytes(Path.Combine(test.Root.FullName, "up.bin")));
                 Assert.Equal(second, File.ReadAllBytes(Path.Combine(test.Root.FullName, "up-Copy(1).bin")));
+
+                // A name taken by a folder cannot be saved, and the server goes on serving.
+                test.Root.CreateSubdirectory("taken.bin");
+                test.Upload(new WriteRequestPacket("taken.bin", TransferMode.Octet), second, 512);
+                Assert.Equal("unable to save file", test.WaitForEvent<TransferAbortedEventArgs>().Reason);
+                test.Upload(new WriteRequestPacket("up.bin", TransferMode.Octet), first, 512);
+                test.WaitForEvent<TransferCompletedEventArgs>(3);
+                Assert.Empty(test.Temp.GetFiles());
             }
         }
 
@@ -171,6 +179,7 @@ namespace Melvetia.Networking.Tftp.Tests
                 Assert.Equal("timeout", aborted.Reason);
                 Assert.Equal(read ? TransferDirection.Outgoing : TransferDirection.Incoming, aborted.Direction);
                 Assert.Equal(0, test.Server.TransfersCount);
+                Assert.Empty(test.Temp.GetFiles());
             }
         }
 

@@ -238,9 +238,22 @@ namespace Melvetia.Networking.Tftp
                 UdpState state = (UdpState)result.AsyncState;
                 IPEndPoint remoteEndPoint = state.RemoteIPEndPoint;
                 UdpClient udpClient = state.UdpClient;
-                Packet packet = Packet.FromArray(udpClient.EndReceive(result, ref remoteEndPoint));
+                try
+                {
+                    Packet packet = Packet.FromArray(udpClient.EndReceive(result, ref remoteEndPoint));
 
-                this.HandlePacket(udpClient, packet, remoteEndPoint);
+                    this.HandlePacket(udpClient, packet, remoteEndPoint);
+                }
+                finally
+                {
+                    // A transfer has one receive pending, posted again only once the packet has
+                    // been handled, so its packets are handled one at a time. A closed client is
+                    // not posted again.
+                    if (udpClient.Client != null)
+                    {
+                        udpClient.BeginReceive(this.ConnectionReceiveCallback, state);
+                    }
+                }
             }
             catch (SocketException ex)
             {
@@ -1123,9 +1136,6 @@ namespace Melvetia.Networking.Tftp
 
             this.OnTransferProgressChanged(new TransferProgressChangedEventArgs(state.RemoteIPEndPoint, state.FileStream.Position, state.ErrorCount));
 
-            // ConnectionReceiveCallback never posts another receive itself. Each send therefore
-            // posts one, so the client's reply to this packet can be read.
-            state.UdpClient.BeginReceive(this.ConnectionReceiveCallback, new UdpState(state.UdpClient, state.RemoteIPEndPoint));
             state.UdpClient.Send(sendBytes, sendBytes.Length, state.RemoteIPEndPoint);
         }
 
@@ -1143,9 +1153,6 @@ namespace Melvetia.Networking.Tftp
             // block expected. Starting from 0, ACK 0 is sent and block 1 is awaited.
             state.CurrentAckNumber++;
 
-            // Posting the receive before sending means a receive is already pending when the
-            // client answers.
-            state.UdpClient.BeginReceive(this.ConnectionReceiveCallback, new UdpState(state.UdpClient, state.RemoteIPEndPoint));
             state.UdpClient.Send(sendBytes, sendBytes.Length, state.RemoteIPEndPoint);
         }
 
@@ -1174,9 +1181,6 @@ namespace Melvetia.Networking.Tftp
 
             Console.WriteLine("Sending OAck to {0} at port {1}.", state.RemoteIPEndPoint.Address, state.RemoteIPEndPoint.Port);
 
-            // As with DATA and ACK, this receive is the only one waiting for the client's reply to
-            // the OACK.
-            state.UdpClient.BeginReceive(this.ConnectionReceiveCallback, new UdpState(state.UdpClient, state.RemoteIPEndPoint));
             state.UdpClient.Send(sendBytes, sendBytes.Length, state.RemoteIPEndPoint);
 
             Console.WriteLine("Sent OAck.");
@@ -1206,9 +1210,6 @@ namespace Melvetia.Networking.Tftp
             state.CurrentBlockNumber++;
 
             Console.WriteLine("Sending DATA...");
-            // The receive is posted before Send, so the reply to this block is taken by
-            // ConnectionReceiveCallback.
-            state.UdpClient.BeginReceive(this.ConnectionReceiveCallback, new UdpState(state.UdpClient, state.RemoteIPEndPoint));
             state.UdpClient.Send(sendBytes, sendBytes.Length, state.RemoteIPEndPoint);
             Console.WriteLine("Sent.");
 	    }

@@ -117,9 +117,8 @@ namespace Melvetia.Networking.Tftp
         /// <returns>The transfer mode represented by the specified string.</returns>
         private TransferMode GetTransferMode(string mode)
         {
-            // ToLower is culture-sensitive, so results under some cultures may differ from the
-            // lowercase ASCII names.
-            switch(mode.ToLower())
+            // ToLowerInvariant keeps the match the same under every culture.
+            switch(mode.ToLowerInvariant())
             {
                 case "netascii":
                     return TransferMode.NetAscii;

@@ -332,9 +332,14 @@ namespace Melvetia.Networking.Tftp
         /// <returns>A local endpoint with correct address and port.</returns>
         private IPEndPoint GetRandomLocalEndPoint()
         {
-            // Next(65536) yields 0 through 65535. Binding port 0 lets the operating system choose
-            // a free port.
-            int number = random.Next(65536);
+            // Ports 1024 through 65535 need no privileges to bind. The generator is shared by
+            // every receive thread, so it is locked.
+            int number;
+            lock (random)
+            {
+                number = random.Next(1024, 65536);
+            }
+
             Console.WriteLine("Chose port {0} for the local TID.", number);
 
             return new IPEndPoint(this.localIPEndPoint.Address, number);

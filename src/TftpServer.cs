@@ -1197,7 +1197,6 @@ namespace Melvetia.Networking.Tftp
         /// <param name="state">The current state of the transfer.</param>
         private void SendData(ReadConnectionState state)
         {
-            ushort ackNumber = state.CurrentBlockNumber;
             byte[] buffer = null;
 
             // Once the whole file has been read, the buffer stays null and an empty DATA block is
@@ -1207,7 +1206,7 @@ namespace Melvetia.Networking.Tftp
                 buffer = state.FileReader.ReadBytes(state.BlockSize);
             }
 
-            var sendPacket = new DataPacket(ackNumber, buffer);
+            var sendPacket = new DataPacket(state.CurrentBlockNumber, buffer);
             byte[] sendBytes = sendPacket.ToArray();
 
             state.LastSentPacket = sendPacket;
@@ -1217,7 +1216,7 @@ namespace Melvetia.Networking.Tftp
             Console.WriteLine("Sending DATA...");
             state.UdpClient.Send(sendBytes, sendBytes.Length, state.RemoteIPEndPoint);
             Console.WriteLine("Sent.");
-	    }
+        }
 
         /// <summary>
         /// Sends an error packet to the client.

@@ -493,8 +493,7 @@ namespace Melvetia.Networking.Tftp
             // gives 2.
             state.FinalBlockNumber = (ushort)(state.FileLength / state.BlockSize + 1);
 
-            var fileReader = new BinaryReader(fileStream);
-            state.FileReader = fileReader;
+            state.FileReader = new BinaryReader(fileStream);
 
             // The timer repeats every TimeoutInterval until it is reset by progress or closed.
             var timer = new Timer(this.TimeoutInterval);
@@ -538,8 +537,7 @@ namespace Melvetia.Networking.Tftp
 
             state.AcceptedOptions = this.ProcessWriteOptions(options, state);
 
-            var fileWriter = new BinaryWriter(fileStream);
-            state.FileWriter = fileWriter;
+            state.FileWriter = new BinaryWriter(fileStream);
 
             var timer = new Timer(this.TimeoutInterval);
             timer.Elapsed += this.TimeoutCallback;

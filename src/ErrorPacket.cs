@@ -52,7 +52,7 @@ namespace Melvetia.Networking.Tftp
             
             // An unknown code is mapped to Undefined instead of being rejected, so a peer's
             // unrecognised error code still parses.
-            if((Enum.IsDefined(typeof(ErrorCode), errorCode)))
+            if(Enum.IsDefined(typeof(ErrorCode), errorCode))
                 ErrorCode = (ErrorCode)errorCode;
             else
                 ErrorCode = Tftp.ErrorCode.Undefined;
